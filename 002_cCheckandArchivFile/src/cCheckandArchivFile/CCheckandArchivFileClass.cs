@@ -101,8 +101,8 @@ namespace cCheckandArchivFile
         public CCheckandArchivFileClass(string filename)
         {
             _filecount = 1;
-            _filename = filename;
             Init();
+            _filename = filename;
             _fileid = MakeFileId();
             if (SeekFileinDb())
             {
