@@ -43,11 +43,13 @@ namespace cArchivFiles.Tests
             Assert.Equal(2, ArchivPaths(Path.Combine(work, Db)).Count);
             Assert.Contains("Neu archivierte Dateien: Anzahl:0,", Statistic(work));
 
+            // A relative folder gives relative file names, archived in the same folder.
+            var (before, id) = (paths.Single(p => p.EndsWith("-AB.TXT")), FileId(a));
             File.AppendAllText(a, " changed");
-            Assert.Equal(0, Run(work, src).Exit);
+            Assert.Equal(0, Run(work, Path.GetRelativePath(work, src)).Exit);
             paths = ArchivPaths(Path.Combine(work, Db));
             Assert.Equal(3, paths.Count);
-            Assert.Contains(paths, p => p.EndsWith(FileId(a) + "-AB.TXT"));
+            Assert.Contains(before.Replace(id, FileId(a)), paths);
             Assert.All(paths, p => Assert.True(File.Exists(Path.Combine(work, p))));
             Assert.Contains("Neu archivierte Dateien: Anzahl:1,", Statistic(work));
         }
@@ -64,8 +66,7 @@ namespace cArchivFiles.Tests
         {
             var (src, work) = Folders();
             Write(Path.Combine(src, "a.txt"), "a");
-            Assert.Equal(0, Run(work, src).Exit);
-            File.Delete(Path.Combine(work, Db));
+            File.WriteAllText(Path.Combine(work, @"C:\OUT\LW-"), "a file where the archive folder goes");
 
             var (exit, output) = Run(work, src);
             Assert.Equal(1, exit);
@@ -136,6 +137,8 @@ namespace cArchivFiles.Tests
                 var first = new CCheckandArchivFileClass(file);
                 Assert.False(first.Error, first.Errortext);
                 Assert.False(new CCheckandArchivFileClass(file).Error);
+                var missing = new CCheckandArchivFileClass(Path.Combine(src, "missing.txt"));
+                Assert.Contains("Error in MakeFileID", missing.Errortext);
             }
             finally
             {

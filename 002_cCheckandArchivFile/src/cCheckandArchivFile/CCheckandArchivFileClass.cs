@@ -47,50 +47,60 @@ namespace cCheckandArchivFile
             _filecount = files.Count();
             Init();
             int i = 0;
-            foreach (string fname in files)
+            try
             {
-                _filename = fname;
-                i++;
-
-                // Files after the 1000th are never checked or archived; the loop breaks and
-                // HouseKeeper still writes the statistics.
-                if (i > 1000)
+                foreach (string fname in files)
                 {
-                    _logger.Info("DEMOVERSION maximale Anzahl von 1000 Dateien erreicht");
-                    _logger.Info("Programm wird beendet.");
+                    _filename = fname;
+                    i++;
 
-                    Console.ForegroundColor = ConsoleColor.Red;
-                    Console.Write("DEMOVERSION maximale Anzahl von 1000 Dateien erreicht");
-                    Console.Write("Programm wird beendet.");
-                    Console.ForegroundColor = ConsoleColor.White;
-                    break;
+                    // Files after the 1000th are never checked or archived; the loop breaks and
+                    // HouseKeeper still writes the statistics.
+                    if (i > 1000)
+                    {
+                        _logger.Info("DEMOVERSION maximale Anzahl von 1000 Dateien erreicht");
+                        _logger.Info("Programm wird beendet.");
+
+                        Console.ForegroundColor = ConsoleColor.Red;
+                        Console.Write("DEMOVERSION maximale Anzahl von 1000 Dateien erreicht");
+                        Console.Write("Programm wird beendet.");
+                        Console.ForegroundColor = ConsoleColor.White;
+                        break;
+                    }
+
+                    //Länge der Dateien und Verzeichnisse
+                    var thisFileInfo = new FileInfo(_filename);
+                    int namelengt = thisFileInfo.Name.Length;
+                    int pathlengt = thisFileInfo.DirectoryName.Length;
+
+
+                    // The ID must be built before SeekFileinDb and ArchivFile, because both use
+                    // _fileid as the database key and ArchivFile also puts it in the copy's name.
+                    _fileid = MakeFileId();
+                    if (_fileid == null)
+                    {
+                        continue;
+                    }
+                    if (SeekFileinDb())
+                    {
+                        Console.ForegroundColor = ConsoleColor.Green;
+                        Console.Write("·");
+                        Console.ForegroundColor = ConsoleColor.White;
+                    }
+                    else
+                    {
+                        Console.ForegroundColor = ConsoleColor.Yellow;
+                        Console.WriteLine(string.Format("\nFilename: {0}", _filename));
+                        Console.ForegroundColor = ConsoleColor.White;
+                        ArchivFile();
+                    }
+
                 }
-
-                //Länge der Dateien und Verzeichnisse
-                var thisFileInfo = new FileInfo(_filename);
-                int namelengt = thisFileInfo.Name.Length;
-                int pathlengt = thisFileInfo.DirectoryName.Length;
-
-
-                // The ID must be built before SeekFileinDb and ArchivFile, because both use
-                // _fileid as the database key and ArchivFile also puts it in the copy's name.
-                _fileid = MakeFileId();
-                if (SeekFileinDb())
-                {
-                    Console.ForegroundColor = ConsoleColor.Green;
-                    Console.Write("·");
-                    Console.ForegroundColor = ConsoleColor.White;
-                }
-                else
-                {
-                    Console.ForegroundColor = ConsoleColor.Yellow;
-                    Console.WriteLine(string.Format("\nFilename: {0}", _filename));
-                    Console.ForegroundColor = ConsoleColor.White;
-                    ArchivFile();
-                }
-
-            }    
-            HouseKeeper();
+            }
+            finally
+            {
+                HouseKeeper();
+            }
         }
 
    
@@ -103,16 +113,22 @@ namespace cCheckandArchivFile
             _filecount = 1;
             Init();
             _filename = filename;
-            _fileid = MakeFileId();
-            if (SeekFileinDb())
+            try
             {
-               
+                _fileid = MakeFileId();
+                if (_fileid == null || SeekFileinDb())
+                {
+                   
+                }
+                else
+                {
+                    ArchivFile();
+                }
             }
-            else
+            finally
             {
-                ArchivFile();
+                HouseKeeper();
             }
-            HouseKeeper();
         }
 
         #endregion
@@ -243,11 +259,12 @@ namespace cCheckandArchivFile
                 _logger.Error(string.Format("Error in MakeFileID {0}", e.Message));
                 _error = true;
                 _errortext += string.Format("\nError in MakeFileID {0}", e.Message);
+                return null;
             }
 
 
-            // The result is always 32 uppercase hex characters, because MD5 gives 16 bytes and
-            // BitConverter writes two hex digits per byte.
+            // The result is 32 uppercase hex characters, because MD5 gives 16 bytes and
+            // BitConverter writes two hex digits per byte; it is null when the file cannot be read.
             return Md5HashString(makefileid);
         }
 
@@ -314,7 +331,7 @@ namespace cCheckandArchivFile
 
                     // The first character of the path root becomes the drive folder, e.g. "C:\"
                     // gives "LW-C".
-                    string NameOfPath = Path.GetPathRoot(_filename);
+                    string NameOfPath = Path.GetPathRoot(info.FullName);
                     string Array = "LW-" +  NameOfPath.Substring(0,1).ToUpper();
                     string NameOfOut = _outpath;
                     // The source folder is put below outpath\LW-<drive> in upper case, e.g.
@@ -369,8 +386,8 @@ namespace cCheckandArchivFile
                                 Directory.CreateDirectory(DestPath);
                             }
 
-                            //Datei kopieren (nur wenn Ziel nicht vorhanden, sonst OverWrite setzen)
-                            File.Copy(SourcePath, destpath);
+                            //Datei kopieren (ein vorhandenes Ziel ohne DB-Eintrag wird überschrieben)
+                            File.Copy(SourcePath, destpath, true);
 
                             //Datei in DB eintragen
                             SQLCMD = "INSERT INTO files (fileid, filename, filetype, cdate, wdate, ldate, adate, sourcepath, archivpath) VALUES (@fileid, @filename, @filetype, @cdate, @wdate, @ldate, @adate, @sourcepath, @archivpath)";
