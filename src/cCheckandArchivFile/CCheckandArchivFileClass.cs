@@ -270,16 +270,15 @@ namespace cCheckandArchivFile
 
         private bool SeekFileinDb()
         {
-            bool t = false;
+            bool found = false;
             var thistype = typeof(CCheckandArchivFileClass);
             string exedir = thistype.Assembly.CodeBase.ToString();
             exedir = exedir.Replace("file:///", "");
             exedir = Path.GetDirectoryName(exedir);
 
-            string dbfileloc = _dbpath;
-            _logger.Debug(string.Format("SeekFileinDB DB: {0}", dbfileloc));
+            _logger.Debug(string.Format("SeekFileinDB DB: {0}", _dbpath));
 
-            using (SQLiteConnection dbconnection = new SQLiteConnection { ConnectionString = "Data Source=" + dbfileloc })
+            using (SQLiteConnection dbconnection = new SQLiteConnection { ConnectionString = "Data Source=" + _dbpath })
             {
                 dbconnection.Open();
                 using (SQLiteCommand dbcommand = new SQLiteCommand(dbconnection))
@@ -290,8 +289,7 @@ namespace cCheckandArchivFile
                     dbcommand.CommandText = "Create Table IF not exists files (fileid TEXT not NULL Primary Key, filename TEXT, filetype TEXT, cdate TEXT, wdate TEXT, ldate TEXT, adate TEXT, sourcepath TEXT, archivpath TEXT)";
                     dbcommand.ExecuteNonQuery();
 
-                    string SQLCMD = "select * from files where fileid = @fileid";
-                    dbcommand.CommandText = SQLCMD;
+                    dbcommand.CommandText = "select * from files where fileid = @fileid";
                     dbcommand.Parameters.AddWithValue("@fileid", _fileid);
                     SQLiteDataReader reader = dbcommand.ExecuteReader();
                     // Only the existence of a row matters; the stored columns are not compared
@@ -299,7 +297,7 @@ namespace cCheckandArchivFile
                     if (reader.HasRows)
                     {
                         //DatenSatz gefunden
-                        t = true;
+                        found = true;
                     }
 
                     reader.Close();
@@ -310,7 +308,7 @@ namespace cCheckandArchivFile
                 }
             }
 
-            return t;
+            return found;
         }
 
         private void ArchivFile()
@@ -319,10 +317,9 @@ namespace cCheckandArchivFile
             //hier ist eine Datei
             //In info stehen Angaben wie Länge Änderungszeit usw.
             var info = new FileInfo(_filename);
-            string dbfileloc = _dbpath;
-            _logger.Debug(string.Format("ArchivFile DB: {0}", dbfileloc));
+            _logger.Debug(string.Format("ArchivFile DB: {0}", _dbpath));
 
-            using (SQLiteConnection dbconnection = new SQLiteConnection {ConnectionString = "Data Source=" + dbfileloc})
+            using (SQLiteConnection dbconnection = new SQLiteConnection {ConnectionString = "Data Source=" + _dbpath})
             {
                 dbconnection.Open();
                 using (SQLiteCommand dbcommand = new SQLiteCommand(dbconnection))
@@ -331,21 +328,19 @@ namespace cCheckandArchivFile
 
                     // The first character of the path root becomes the drive folder, e.g. "C:\"
                     // gives "LW-C".
-                    string NameOfPath = Path.GetPathRoot(info.FullName);
-                    string Array = "LW-" +  NameOfPath.Substring(0,1).ToUpper();
-                    string NameOfOut = _outpath;
+                    string PathRoot = Path.GetPathRoot(info.FullName);
+                    string DriveFolder = "LW-" +  PathRoot.Substring(0,1).ToUpper();
                     // The source folder is put below outpath\LW-<drive> in upper case, e.g.
                     // C:\Data\Sub with outpath c:\out gives "C:\OUT\LW-C\\DATA\SUB"; Windows
                     // tolerates the doubled backslash.
-                    var ss = NameOfOut.ToUpper() + "\\" + Array + "\\" + info.DirectoryName.Replace(NameOfPath, "\\").ToUpper();
+                    var DestPath = _outpath.ToUpper() + "\\" + DriveFolder + "\\" + info.DirectoryName.Replace(PathRoot, "\\").ToUpper();
 
-                    var filee = info.Extension.ToUpper();
+                    var filetype = info.Extension.ToUpper();
                     string Zerstellt = string.Format("{0:u}", info.CreationTimeUtc);
                     string ZLeztzugr = string.Format("{0:u}", info.LastAccessTimeUtc);
                     string ZLeztger = string.Format("{0:u}", info.LastWriteTimeUtc);
 
                     string SourcePath = info.FullName;
-                    string DestPath = string.Format("{0}", ss);
 
                     //kurze Dateinamen
                     filename = MakeOutputFilename(filename);
@@ -394,7 +389,7 @@ namespace cCheckandArchivFile
                             dbcommand.CommandText = SQLCMD;
                             dbcommand.Parameters.AddWithValue("@fileid", _fileid);
                             dbcommand.Parameters.AddWithValue("@filename", filename);
-                            dbcommand.Parameters.AddWithValue("@filetype", filee);
+                            dbcommand.Parameters.AddWithValue("@filetype", filetype);
                             dbcommand.Parameters.AddWithValue("@cdate", Zerstellt);
                             dbcommand.Parameters.AddWithValue("@wdate", ZLeztger);
                             dbcommand.Parameters.AddWithValue("@ldate", ZLeztzugr);
